@@ -1,0 +1,12 @@
+using FlowVision.Helper;
+
+namespace FlowVision.Bll
+{
+    internal class DevInfoSync
+    {
+        public DevInfoSync()
+        {
+ 
+        }
+    }
+}
