@@ -13,6 +13,8 @@ using FlowVision.Model;
 using FlowVision.Helper;
 using FlowVision.View;
 using Action = System.Action;
+using BorderStyle = NPOI.SS.UserModel.BorderStyle;
+using HorizontalAlignment = NPOI.SS.UserModel.HorizontalAlignment;
 using System.Data;
 using FlowVision.Bll;
 using System.Data.SqlClient;
@@ -437,7 +439,7 @@ namespace FlowVision.Controllers
             int width = 4608;
 
             // 获取设备
-            List<Device> devices = DbHelper.Db.Queryable<Device>().ToList();
+            List<Model.Device> devices = DbHelper.Db.Queryable<Model.Device>().ToList();
 
             var row0 = sheet.CreateRow(0);
             rowIndex++;
@@ -455,7 +457,7 @@ namespace FlowVision.Controllers
 
             sheet.SetColumnWidth(0, width * 2);
 
-            foreach (Device dev in devices)
+            foreach (Model.Device dev in devices)
             {
                 newcell = row.CreateCell(len + 1);
                 newcell.CellStyle = backgroundStyle;
@@ -494,7 +496,7 @@ namespace FlowVision.Controllers
                     rowIndex++;
                 }
 
-                int index = devices.FindIndex((Device d) => d.name == item.series);
+                int index = devices.FindIndex((Model.Device d) => d.name == item.series);
 
 
 
