@@ -9,7 +9,11 @@ export LD_PRELOAD="$root/stubs/ttyshim.so"
 export PATH="$root/stubs/bin:$HOME/.dotnet/tools:$PATH"
 case "$1" in
 test)
-    dotnet test "$root/FlowVision.slnx"
+    if [ -n "$DISPLAY" ]; then
+        dotnet test "$root/FlowVision.slnx"
+    else
+        xvfb-run -a dotnet test "$root/FlowVision.slnx"
+    fi
     ;;
 start)
     dotnet build "$root/src/FlowVision.csproj" -c Release

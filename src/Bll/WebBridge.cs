@@ -60,17 +60,13 @@ namespace FlowVision.Bll
             }
         }
         /// <summary>
-        /// Behaves as a toggle like MaximizeSwitch: an already maximized window is restored.
+        /// Only maximizes; MaximizeSwitch is the toggle.
         /// </summary>
         public void Maximize()
         {
             if (MainForm.frm.WindowState != FormWindowState.Maximized)
             {
                 MainForm.frm.WindowState = FormWindowState.Maximized;
-            }
-            else
-            {
-                MainForm.frm.WindowState = FormWindowState.Normal;
             }
         }
     }
