@@ -19,7 +19,7 @@ namespace FlowVision
             Initialization.Start();
             Application.EnableVisualStyles();
             Application.Run(new MainForm());
-            // The pollers are foreground threads: closing the window ends them too.
+            // Closing the window ends the process and its background pollers.
             Environment.Exit(0);
         }
     }

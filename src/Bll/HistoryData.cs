@@ -17,8 +17,8 @@ namespace FlowVision.Bll
         /// </summary>
         public static void CollectLoop()
         {
-            // Runs on its own thread forever, so this must be called only once or readings are
-            // stored more than once.
+            // Runs on its own background thread forever, so this must be called only once or
+            // readings are stored more than once.
             new Thread(() => {
                 while (true)
                 {
@@ -40,7 +40,7 @@ namespace FlowVision.Bll
                         }).ExecuteCommand();
                     }
                 }
-            }).Start();
+            }) { IsBackground = true }.Start();
         }
     }
 }

@@ -397,6 +397,7 @@ namespace FlowVision.Bll
                     Thread.Sleep(200);
                 }
             }));
+            thread.IsBackground = true;
             thread.Start();
         }
         /// <summary>
