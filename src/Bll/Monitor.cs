@@ -128,9 +128,9 @@ namespace FlowVision.Bll
                             }
                         }
                     }
-                    // int.Parse throws for a port name without a number after the third character,
-                    // ending the thread; the device sort below uses TryParse instead.
-                    _SerialPortStorageList = _SerialPortStorageList.OrderBy(it => int.Parse(it.port.Substring(3))).ToList(); ;
+                    // A port name without a number after the third character sorts as 0, as in the
+                    // device sort below.
+                    _SerialPortStorageList = _SerialPortStorageList.OrderBy(it => int.TryParse(it.port.Substring(3), out int portNumber) ? portNumber : 0).ToList(); ;
                     Monitor.SerialPortList = new List<SerialPortItem>(_SerialPortStorageList);
 
                     // Existing Device objects are kept and updated in place so live values, unit

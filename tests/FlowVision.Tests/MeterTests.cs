@@ -78,7 +78,10 @@ namespace FlowVision.Tests
         [Fact]
         public void Polling_reads_the_meter_and_follows_it_going_away_and_back()
         {
+            string odd = Server.Unique("M");
+            DeviceTests.Add(odd, "COMX", "1");
             string name = AddOnline("1");
+            Server.Call("Device/Del", "id=" + DeviceTests.Find(odd).id);
             JObject device = Meters.Device(name);
             Assert.InRange((float)device["flow_value"], 10, 30);
             Assert.InRange((float)device["temperature_value"], 19, 25);
