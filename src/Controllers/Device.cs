@@ -141,7 +141,7 @@ namespace FlowVision.Controllers
         /// <summary>
         /// Saves the device, then writes alarm settings, flow unit and bus address to the meter.
         /// The meter is addressed by the address and port stored before this update, so a new bus
-        /// address is sent to the old one.
+        /// address is sent to the old one. An alarm write the meter does not answer gives code 501.
         /// </summary>
         public string edit(string name, string port, string rate, string modbus_id, string product_id,string id,string color, string alarm_lower_limit, string alarm_upper_limit, string alarm_switch, string unit)
         {
@@ -187,22 +187,36 @@ namespace FlowVision.Controllers
                     var b = BitConverter.GetBytes(Convert.ToInt16(alarm_switch));
                     Array.Reverse(b);//由于在内存中，数据的存储方式是，低地址在前。上位机发出命令采用高字节在前，低字节在后的方式发送，所以要用到Array.Reverse()  
                     a = a.Concat(b).ToArray();
-                    serialPortItem.ModbusWrite(a, true);
+                    if (!serialPortItem.ModbusWrite(a, true))
+                    {
+                        throw new Exception(Language.Translate("The device is unresponsive"));
+                    }
 
-                    // The upper and lower addresses are read whenever the alarm switch address
-                    // exists, so a product with only the switch address throws here. Limits are
+                    // Each limit is written only when the product has its address. Limits are
                     // sent in tenths; for example, 12.5 becomes 125, sent as 0x00 0x7D.
-                    var a1 = new byte[] { (byte)res.modbus_id, 0x06, 0, (byte)_product.alarm_upper_address.Value };
-                    var b1 = BitConverter.GetBytes(Convert.ToInt16(Convert.ToSingle(alarm_upper_limit) * 10));
-                    Array.Reverse(b1);//由于在内存中，数据的存储方式是，低地址在前。上位机发出命令采用高字节在前，低字节在后的方式发送，所以要用到Array.Reverse()  
-                    a1 = a1.Concat(b1).ToArray();
-                    serialPortItem.ModbusWrite(a1, true);
+                    if (_product.alarm_upper_address != null)
+                    {
+                        var a1 = new byte[] { (byte)res.modbus_id, 0x06, 0, (byte)_product.alarm_upper_address.Value };
+                        var b1 = BitConverter.GetBytes(Convert.ToInt16(Convert.ToSingle(alarm_upper_limit) * 10));
+                        Array.Reverse(b1);//由于在内存中，数据的存储方式是，低地址在前。上位机发出命令采用高字节在前，低字节在后的方式发送，所以要用到Array.Reverse()  
+                        a1 = a1.Concat(b1).ToArray();
+                        if (!serialPortItem.ModbusWrite(a1, true))
+                        {
+                            throw new Exception(Language.Translate("The device is unresponsive"));
+                        }
+                    }
 
-                    var a2 = new byte[] { (byte)res.modbus_id, 0x06, 0, (byte)_product.alarm_lower_address.Value };
-                    var b2 = BitConverter.GetBytes(Convert.ToInt16(Convert.ToSingle(alarm_lower_limit) * 10));
-                    Array.Reverse(b2);//由于在内存中，数据的存储方式是，低地址在前。上位机发出命令采用高字节在前，低字节在后的方式发送，所以要用到Array.Reverse()  
-                    a2 = a2.Concat(b2).ToArray();
-                    serialPortItem.ModbusWrite(a2, true);
+                    if (_product.alarm_lower_address != null)
+                    {
+                        var a2 = new byte[] { (byte)res.modbus_id, 0x06, 0, (byte)_product.alarm_lower_address.Value };
+                        var b2 = BitConverter.GetBytes(Convert.ToInt16(Convert.ToSingle(alarm_lower_limit) * 10));
+                        Array.Reverse(b2);//由于在内存中，数据的存储方式是，低地址在前。上位机发出命令采用高字节在前，低字节在后的方式发送，所以要用到Array.Reverse()  
+                        a2 = a2.Concat(b2).ToArray();
+                        if (!serialPortItem.ModbusWrite(a2, true))
+                        {
+                            throw new Exception(Language.Translate("The device is unresponsive"));
+                        }
+                    }
                 }
                 try
                 {

@@ -106,6 +106,12 @@ namespace FlowVision.Tests
             Assert.Equal(1.5f, (float)Meters.Device(name)["alarm_upper_limit"]);
             Assert.Contains(Server.Call("Log/Query")["data"], l => ((string)l["content"]).Contains("[" + name + "]"));
             Server.Call("Device/edit", $"id={id}&name={name}&port={Meters.Port}&rate=9600&modbus_id=2&product_id=1&color=%23ff0000&alarm_switch=0&alarm_upper_limit=100&alarm_lower_limit=0&unit=L/Min");
+
+            string silent = Server.Unique("M");
+            DeviceTests.Add(silent, Meters.Port, "8", "1");
+            id = DeviceTests.Find(silent).id.ToString();
+            Assert.Equal(501, (int)Server.Call("Device/edit", $"id={id}&name={silent}&port={Meters.Port}&rate=9600&modbus_id=8&product_id=1&color=%23ff0000&alarm_switch=1&alarm_upper_limit=1.5&alarm_lower_limit=0&unit=L/h")["code"]);
+            Server.Call("Device/Del", "id=" + id);
         }
 
         [Fact]
