@@ -94,6 +94,7 @@ namespace FlowVision.Bll
                 InitDonePortName.Add(p.port);
             }
             p.isOnline = true;
+            OnPortConnect?.Invoke(p);
         }
 
         /// <summary>
@@ -114,6 +115,7 @@ namespace FlowVision.Bll
                 Controllers.Sys.MessagesQueue.Enqueue(new Message { content = s, title = Language.Translate("offline")??"", time = 10000, type = "error" });
             }
             p.isOnline = false;
+            OnPortDisconnect?.Invoke(p);
         }
         public static void HandleDeviceConnect(Device dev)
         {
