@@ -93,7 +93,7 @@ namespace FlowVision.Controllers
                         }
 
 
-                        FileStream fs = new FileStream(savePath, FileMode.Create, FileAccess.Write);
+                        using FileStream fs = new FileStream(savePath, FileMode.Create, FileAccess.Write);
                         book.Write(fs);
                         fs.Close();
                         if (MessageBox.Show(Bll.Language.Translate("Successfully exported to") + " " + savePath + ",\r\n" + Bll.Language.Translate("Do you want to open the file now?"), Bll.Language.Translate("Successfully saved"), MessageBoxButtons.YesNo) == DialogResult.Yes)
@@ -326,9 +326,9 @@ namespace FlowVision.Controllers
                         this.CreateSheet(ref book, Language.Translate("Now Flow Data") ?? "", Excel.FlowChartData, "L/min");
 
                         //累计流量
-                        this.CreateSheet(ref book, Language.Translate("Total Flow Data") ?? "", Excel.TotalFlowChartData, "L/min");
+                        this.CreateSheet(ref book, Language.Translate("Total Flow Data") ?? "", Excel.TotalFlowChartData, "L");
 
-                        FileStream fs = new FileStream(savePath, FileMode.Create, FileAccess.Write);
+                        using FileStream fs = new FileStream(savePath, FileMode.Create, FileAccess.Write);
                         book.Write(fs);
                         fs.Close();
                         if (MessageBox.Show(Bll.Language.Translate("Successfully exported to") + " " + savePath + ",\r\n" + Bll.Language.Translate("Do you want to open the file now?"), Bll.Language.Translate("Successfully saved"), MessageBoxButtons.YesNo) == DialogResult.Yes)
@@ -497,6 +497,10 @@ namespace FlowVision.Controllers
                 }
 
                 int index = devices.FindIndex((Model.Device d) => d.name == item.series);
+                if (index == -1)
+                {
+                    continue;
+                }
 
 
 
