@@ -129,7 +129,7 @@ namespace FlowVision.Controllers
                     CreateNoWindow = true
                 };
 
-                Process process = new Process { StartInfo = psi };
+                using Process process = new Process { StartInfo = psi };
                 StringBuilder output = new StringBuilder();
 
 
@@ -168,8 +168,8 @@ namespace FlowVision.Controllers
         public string GetPortName(string deviceId)
         {
             string keyPath = $@"SYSTEM\CurrentControlSet\Enum\{deviceId}\Device Parameters";
-            RegistryKey rk = Registry.LocalMachine.OpenSubKey(keyPath);
-            return rk.GetValue("PortName")?.ToString();
+            using RegistryKey rk = Registry.LocalMachine.OpenSubKey(keyPath);
+            return rk?.GetValue("PortName")?.ToString();
         }
 
 

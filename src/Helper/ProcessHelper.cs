@@ -75,7 +75,7 @@ namespace FlowVision.Helper
         /// </summary>
         public static void Shell(string FileName, string Arguments = "", bool CreateNoWindow = false, bool WaitForExit = false, string WorkingDirectory = null)
         {
-            Process p = new Process();
+            using Process p = new Process();
             p.StartInfo.UseShellExecute = false;
             if (CreateNoWindow == true)
             {
