@@ -16,7 +16,7 @@ namespace FlowVision.Controllers
                 return JsonHelper.Response(200, data, "success!");
             }catch(Exception)
             {
-                return JsonHelper.Response(200, new object(), "faild!");
+                return JsonHelper.Response(500, new object(), "faild!");
             }
         
         }
