@@ -1,9 +1,6 @@
 using FlowVision.Helper;
 using FlowVision.Model;
-using FlowVision.View;
-using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using SqlSugar;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -36,12 +33,12 @@ namespace FlowVision.Bll
         {
             // These publishers only wire static handlers; the loop raises events through fresh
             // EventPublisher instances, so this assumes the handlers are reached that way too.
-            EventPublisher publisher_1 = new EventPublisher();
-            publisher_1.OnDeviceConnect += EventPublisher.HandleDeviceConnect;
-            publisher_1.OnDeviceDisconnect += EventPublisher.HandleDeviceDisconnect;
-            EventPublisher publisher_2 = new EventPublisher();
-            publisher_2.OnPortConnect += EventPublisher.HandlePortConnect;
-            publisher_2.OnPortDisconnect += EventPublisher.HandlePortDisconnect;
+            EventPublisher devicePublisher = new EventPublisher();
+            devicePublisher.OnDeviceConnect += EventPublisher.HandleDeviceConnect;
+            devicePublisher.OnDeviceDisconnect += EventPublisher.HandleDeviceDisconnect;
+            EventPublisher portPublisher = new EventPublisher();
+            portPublisher.OnPortConnect += EventPublisher.HandlePortConnect;
+            portPublisher.OnPortDisconnect += EventPublisher.HandlePortDisconnect;
             Thread thread = new Thread(new ThreadStart(() =>
             {
                 // Each pass reloads products and devices, so database edits take effect within one
@@ -52,7 +49,7 @@ namespace FlowVision.Bll
                     // Devices come sorted by the number after the first three characters of the
                     // port name, then modbus_id, which assumes port names such as "COM12". Live
                     // values start empty for newly seen devices.
-                    var _device_db_res = DbHelper.Db.Queryable<Device, Product>((d, p) => d.product_id == p.id).Select((d, p) => new Device()
+                    var dbDevices = DbHelper.Db.Queryable<Device, Product>((d, p) => d.product_id == p.id).Select((d, p) => new Device()
                     {
                         id = d.id,
                         name = d.name,
@@ -70,12 +67,12 @@ namespace FlowVision.Bll
                     List<SerialPortItem> _SerialPortStorageList = new List<SerialPortItem>(SerialPortList);
                     // One representative device per port decides which ports must exist; ports
                     // with several devices keep the first row's rate.
-                    System.Collections.Generic.List<FlowVision.Model.Device> devices1 = _device_db_res.AsEnumerable().GroupBy(row => row.port).Select(group => group.First()).ToList();
+                    List<Device> portDevices = dbDevices.AsEnumerable().GroupBy(row => row.port).Select(group => group.First()).ToList();
                     // Ports no longer used by any device are closed and dropped; i-- keeps the
                     // index on the element that shifted into the removed slot.
                     for (int i = 0; i < _SerialPortStorageList.Count; i++)
                     {
-                        FlowVision.Model.Device row = devices1.FirstOrDefault(s => s.port == _SerialPortStorageList[i].port);
+                        Device row = portDevices.FirstOrDefault(s => s.port == _SerialPortStorageList[i].port);
                         if (row == null)
                         {
                             _SerialPortStorageList[i].Close();
@@ -83,28 +80,28 @@ namespace FlowVision.Bll
                             i--;
                         }
                     }
-                    foreach (var row in devices1)
+                    foreach (var row in portDevices)
                     {
                         // Unknown ports are opened and added even if opening fails, so later
                         // passes retry them through the reopen branch below.
-                        SerialPortItem s = _SerialPortStorageList.FirstOrDefault(it => it.port == row.port.ToString());
+                        SerialPortItem s = _SerialPortStorageList.FirstOrDefault(it => it.port == row.port);
                         if (s == null)
                         {
-                            var SerialPortItem_1 = new SerialPortItem()
+                            var newPort = new SerialPortItem()
                             {
-                                port = row.port.ToString(),
-                                rate = row.rate.ToString(),
+                                port = row.port,
+                                rate = row.rate,
                                 isOnline = false
                             };
-                            if (SerialPortItem_1.Open())
+                            if (newPort.Open())
                             {
-                                new EventPublisher().DoPortConnect(SerialPortItem_1);
+                                new EventPublisher().DoPortConnect(newPort);
                             }
                             else
                             {
-                                new EventPublisher().DoPortDisconnect(SerialPortItem_1);
+                                new EventPublisher().DoPortDisconnect(newPort);
                             }
-                            _SerialPortStorageList.Add(SerialPortItem_1);
+                            _SerialPortStorageList.Add(newPort);
                         }
                         else
                         {
@@ -122,15 +119,15 @@ namespace FlowVision.Bll
                             // The stored rate follows the database, but the shown code does not
                             // reopen the port, so a new rate may only apply after the port is next
                             // opened.
-                            if (s.rate != row.rate.ToString())
+                            if (s.rate != row.rate)
                             {
-                                s.rate = row.rate.ToString();
+                                s.rate = row.rate;
                             }
                         }
                     }
                     // A port name without a number after the third character sorts as 0, as in the
                     // device sort below.
-                    _SerialPortStorageList = _SerialPortStorageList.OrderBy(it => int.TryParse(it.port.Substring(3), out int portNumber) ? portNumber : 0).ToList(); ;
+                    _SerialPortStorageList = _SerialPortStorageList.OrderBy(it => int.TryParse(it.port.Substring(3), out int portNumber) ? portNumber : 0).ToList();
                     Monitor.SerialPortList = new List<SerialPortItem>(_SerialPortStorageList);
 
                     // Existing Device objects are kept and updated in place so live values, unit
@@ -138,23 +135,23 @@ namespace FlowVision.Bll
                     var _DeviceList = new List<Device>(DeviceList);
 
                     // 更新设备
-                    _DeviceList = _DeviceList.Where(d => _device_db_res.Exists(c => c.id == d.id)).ToList();
-                    for (int i = 0; i < _device_db_res.Count; i++)
+                    _DeviceList = _DeviceList.Where(d => dbDevices.Exists(c => c.id == d.id)).ToList();
+                    for (int i = 0; i < dbDevices.Count; i++)
                     {
-                        Device s = _DeviceList.FirstOrDefault(it => it.id == _device_db_res[i].id);
+                        Device s = _DeviceList.FirstOrDefault(it => it.id == dbDevices[i].id);
                         if (s == null)
                         {
-                            _DeviceList.Add(_device_db_res[i]);
+                            _DeviceList.Add(dbDevices[i]);
                         }
                         else
                         {
-                            s.name = _device_db_res[i].name;
-                            s.port = _device_db_res[i].port;
-                            s.color = _device_db_res[i].color;
-                            s.rate = _device_db_res[i].rate;
-                            s.modbus_id = _device_db_res[i].modbus_id;
-                            s.product_id = _device_db_res[i].product_id;
-                            s.product_name = _device_db_res[i].product_name;
+                            s.name = dbDevices[i].name;
+                            s.port = dbDevices[i].port;
+                            s.color = dbDevices[i].color;
+                            s.rate = dbDevices[i].rate;
+                            s.modbus_id = dbDevices[i].modbus_id;
+                            s.product_id = dbDevices[i].product_id;
+                            s.product_name = dbDevices[i].product_name;
                         }
                     }
 
@@ -167,7 +164,7 @@ namespace FlowVision.Bll
                         {
                             // Devices on a missing or closed port are marked disconnected without
                             // polling.
-                            SerialPortItem item = _SerialPortStorageList.FirstOrDefault(s => s.port == _DeviceList[i].port.ToString());
+                            SerialPortItem item = _SerialPortStorageList.FirstOrDefault(s => s.port == _DeviceList[i].port);
                             if (item != null && item.GetSerialInstance() != null && item.GetSerialInstance().IsOpen)
                             {
                                 // product_info is null when the device's product row is gone; the
@@ -353,11 +350,11 @@ namespace FlowVision.Bll
                                              // means a full good reply.
                                              new EventPublisher().DoDeviceConnect(_DeviceList[i]);
                                          }
-                                         catch (Exception currt)
+                                         catch (Exception ex)
                                          {
                                              // Any parse failure marks just this device offline;
                                              // the port stays up.
-                                             Console.WriteLine("处理寄存器数据失败：" + currt);
+                                             Console.WriteLine("处理寄存器数据失败：" + ex);
                                              new EventPublisher().DoDeviceDisconnect(_DeviceList[i]);
                                          }
                                      }, product_info.read_quantity * 2);
