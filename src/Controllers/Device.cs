@@ -1,10 +1,8 @@
 using System;
 using System.Diagnostics;
 using System.Linq;
-using System.Text;
 using FlowVision.Bll;
 using FlowVision.Helper;
-using FlowVision.Model;
 using Newtonsoft.Json.Linq;
 
 namespace FlowVision.Controllers
@@ -64,7 +62,7 @@ namespace FlowVision.Controllers
             }
             try
             {
-                var serialPortItem = Monitor.SerialPortList.FirstOrDefault(s => s.port == _device.port.ToString());
+                var serialPortItem = Monitor.SerialPortList.FirstOrDefault(s => s.port == _device.port);
                 // The stored command is hex text with optional dashes. The {id} placeholder
                 // becomes the bus address padded to two digits; for example, address 5 with
                 // "05-06-{id}" gives "0506" + "05", and the next line turns that into bytes 0x05
@@ -91,11 +89,11 @@ namespace FlowVision.Controllers
         /// </summary>
         public string SetPort(string rate,string port,string newport)
         {
-            var res1 = DbHelper.Db.Updateable<FlowVision.Model.Device>().SetColumns(it => new FlowVision.Model.Device()
+            DbHelper.Db.Updateable<FlowVision.Model.Device>().SetColumns(it => new FlowVision.Model.Device()
             {
                 port = newport
             }).Where(it => it.port == port).ExecuteCommand();
-            var res2 = DbHelper.Db.Updateable<FlowVision.Model.Device>().SetColumns(it => new FlowVision.Model.Device()
+            DbHelper.Db.Updateable<FlowVision.Model.Device>().SetColumns(it => new FlowVision.Model.Device()
             {
                 rate = rate
             }).Where(it => it.port == newport).ExecuteCommand();
@@ -107,13 +105,13 @@ namespace FlowVision.Controllers
         /// </summary>
         public string Add(string name,string port,string rate,string modbus_id,string product_id,string color,string alarm_switch,string alarm_upper_limit,string alarm_lower_limit)
         {
-            var _device = DbHelper.Db.Queryable<FlowVision.Model.Device>().Where(d => d.port == port && d.modbus_id == Convert.ToInt32(modbus_id)).First();
-            if (_device != null)
+            var sameIdDevice = DbHelper.Db.Queryable<FlowVision.Model.Device>().Where(d => d.port == port && d.modbus_id == Convert.ToInt32(modbus_id)).First();
+            if (sameIdDevice != null)
             {
                 return JsonHelper.Response(1001, null,Language.Translate("This port already has the same Moudbus ID"));
             }
-            var _device2 = DbHelper.Db.Queryable<FlowVision.Model.Device>().Where(d => d.name == name).ToList();
-            if (_device2.Count != 0)
+            var sameNameDevices = DbHelper.Db.Queryable<FlowVision.Model.Device>().Where(d => d.name == name).ToList();
+            if (sameNameDevices.Count != 0)
             {
                 return JsonHelper.Response(1001, null, Language.Translate("The device name already exists, please change to another name"));
             }
@@ -131,7 +129,7 @@ namespace FlowVision.Controllers
             }).ExecuteCommand();
             // Devices on one port share a single baud rate, so this new device's rate is copied to
             // every device on that port.
-            var res = DbHelper.Db.Updateable<FlowVision.Model.Device>().SetColumns(it => new FlowVision.Model.Device()
+            DbHelper.Db.Updateable<FlowVision.Model.Device>().SetColumns(it => new FlowVision.Model.Device()
             {
                 rate = rate
             }).Where(it => it.port == port).ExecuteCommand();
@@ -147,21 +145,21 @@ namespace FlowVision.Controllers
         {
             try
             {
-                var res = DbHelper.Db.Queryable<FlowVision.Model.Device>().Where(d => d.id == Convert.ToInt32(id)).First();
-                var _device = DbHelper.Db.Queryable<FlowVision.Model.Device>().Where(d => d.port == port && d.modbus_id == Convert.ToInt32(modbus_id)).First();
+                var oldDevice = DbHelper.Db.Queryable<FlowVision.Model.Device>().Where(d => d.id == Convert.ToInt32(id)).First();
+                var sameIdDevice = DbHelper.Db.Queryable<FlowVision.Model.Device>().Where(d => d.port == port && d.modbus_id == Convert.ToInt32(modbus_id)).First();
                 // A clash with the device's own row is not a conflict.
-                if (_device !=null && _device.id!= Convert.ToInt32(id))
+                if (sameIdDevice !=null && sameIdDevice.id!= Convert.ToInt32(id))
                 {
                     return JsonHelper.Response(1001, null, Language.Translate("This port already has the same Moudbus ID"));
                 }
-                var _device2 = DbHelper.Db.Queryable<FlowVision.Model.Device>().Where(d => d.name == name).ToList();
-                if (_device2.Count != 0 && res.name.ToString()!=name)
+                var sameNameDevices = DbHelper.Db.Queryable<FlowVision.Model.Device>().Where(d => d.name == name).ToList();
+                if (sameNameDevices.Count != 0 && oldDevice.name!=name)
                 {
                     return JsonHelper.Response(1001, null, Language.Translate("The device name already exists, please change to another name"));
                 }
                 // Every column not set here is written back with its default value by this
                 // whole-entity update.
-                var _res = DbHelper.Db.Updateable<FlowVision.Model.Device>(new FlowVision.Model.Device()
+                DbHelper.Db.Updateable<FlowVision.Model.Device>(new FlowVision.Model.Device()
                 {
                     name = name,
                     port = port,
@@ -172,22 +170,21 @@ namespace FlowVision.Controllers
                     alarm_switch = Convert.ToInt32(alarm_switch),
                     alarm_upper_limit = Convert.ToSingle(alarm_upper_limit),
                     alarm_lower_limit = Convert.ToSingle(alarm_lower_limit)
-                });
-                _res.Where(it => it.id == Convert.ToInt32(id)).ExecuteCommand();
+                }).Where(it => it.id == Convert.ToInt32(id)).ExecuteCommand();
 
-                var _product = DbHelper.Db.Queryable<FlowVision.Model.Product>().Where(p => p.id == res.product_id).First();
-                var serialPortItem = Monitor.SerialPortList.FirstOrDefault(s => s.port == res.port.ToString());
+                var _product = DbHelper.Db.Queryable<FlowVision.Model.Product>().Where(p => p.id == oldDevice.product_id).First();
+                var serialPortItem = Monitor.SerialPortList.FirstOrDefault(s => s.port == oldDevice.port);
                 if (_product.alarm_switch_address != null)
                 {
                     // Builds a Modbus function 06 (write single register) frame: address,
                     // function, register high byte 0, register low byte, then the 16-bit value
                     // with its high byte first. Register numbers above 255 are cut to their low
                     // byte.
-                    var a = new byte[] { (byte)res.modbus_id, 0x06, 0, (byte)_product.alarm_switch_address.Value };
-                    var b = BitConverter.GetBytes(Convert.ToInt16(alarm_switch));
-                    Array.Reverse(b);//由于在内存中，数据的存储方式是，低地址在前。上位机发出命令采用高字节在前，低字节在后的方式发送，所以要用到Array.Reverse()  
-                    a = a.Concat(b).ToArray();
-                    if (!serialPortItem.ModbusWrite(a, true))
+                    var switchFrame = new byte[] { (byte)oldDevice.modbus_id, 0x06, 0, (byte)_product.alarm_switch_address.Value };
+                    var switchValue = BitConverter.GetBytes(Convert.ToInt16(alarm_switch));
+                    Array.Reverse(switchValue);//由于在内存中，数据的存储方式是，低地址在前。上位机发出命令采用高字节在前，低字节在后的方式发送，所以要用到Array.Reverse()  
+                    switchFrame = switchFrame.Concat(switchValue).ToArray();
+                    if (!serialPortItem.ModbusWrite(switchFrame, true))
                     {
                         throw new Exception(Language.Translate("The device is unresponsive"));
                     }
@@ -196,11 +193,11 @@ namespace FlowVision.Controllers
                     // sent in tenths; for example, 12.5 becomes 125, sent as 0x00 0x7D.
                     if (_product.alarm_upper_address != null)
                     {
-                        var a1 = new byte[] { (byte)res.modbus_id, 0x06, 0, (byte)_product.alarm_upper_address.Value };
-                        var b1 = BitConverter.GetBytes(Convert.ToInt16(Convert.ToSingle(alarm_upper_limit) * 10));
-                        Array.Reverse(b1);//由于在内存中，数据的存储方式是，低地址在前。上位机发出命令采用高字节在前，低字节在后的方式发送，所以要用到Array.Reverse()  
-                        a1 = a1.Concat(b1).ToArray();
-                        if (!serialPortItem.ModbusWrite(a1, true))
+                        var upperFrame = new byte[] { (byte)oldDevice.modbus_id, 0x06, 0, (byte)_product.alarm_upper_address.Value };
+                        var upperValue = BitConverter.GetBytes(Convert.ToInt16(Convert.ToSingle(alarm_upper_limit) * 10));
+                        Array.Reverse(upperValue);//由于在内存中，数据的存储方式是，低地址在前。上位机发出命令采用高字节在前，低字节在后的方式发送，所以要用到Array.Reverse()  
+                        upperFrame = upperFrame.Concat(upperValue).ToArray();
+                        if (!serialPortItem.ModbusWrite(upperFrame, true))
                         {
                             throw new Exception(Language.Translate("The device is unresponsive"));
                         }
@@ -208,11 +205,11 @@ namespace FlowVision.Controllers
 
                     if (_product.alarm_lower_address != null)
                     {
-                        var a2 = new byte[] { (byte)res.modbus_id, 0x06, 0, (byte)_product.alarm_lower_address.Value };
-                        var b2 = BitConverter.GetBytes(Convert.ToInt16(Convert.ToSingle(alarm_lower_limit) * 10));
-                        Array.Reverse(b2);//由于在内存中，数据的存储方式是，低地址在前。上位机发出命令采用高字节在前，低字节在后的方式发送，所以要用到Array.Reverse()  
-                        a2 = a2.Concat(b2).ToArray();
-                        if (!serialPortItem.ModbusWrite(a2, true))
+                        var lowerFrame = new byte[] { (byte)oldDevice.modbus_id, 0x06, 0, (byte)_product.alarm_lower_address.Value };
+                        var lowerValue = BitConverter.GetBytes(Convert.ToInt16(Convert.ToSingle(alarm_lower_limit) * 10));
+                        Array.Reverse(lowerValue);//由于在内存中，数据的存储方式是，低地址在前。上位机发出命令采用高字节在前，低字节在后的方式发送，所以要用到Array.Reverse()  
+                        lowerFrame = lowerFrame.Concat(lowerValue).ToArray();
+                        if (!serialPortItem.ModbusWrite(lowerFrame, true))
                         {
                             throw new Exception(Language.Translate("The device is unresponsive"));
                         }
@@ -229,21 +226,21 @@ namespace FlowVision.Controllers
                         {
                             if (p.Value.ToString()== unit)
                             {
-                                var a3 = new byte[] { (byte)res.modbus_id, 0x06, 0, (byte)_product.flow_unit_value_address.Value };
-                                var b3 = BitConverter.GetBytes(Convert.ToInt16(p.Name.ToString()));
-                                Array.Reverse(b3);//由于在内存中，数据的存储方式是，低地址在前。上位机发出命令采用高字节在前，低字节在后的方式发送，所以要用到Array.Reverse()  
-                                a3 = a3.Concat(b3).ToArray();
-                                serialPortItem.ModbusWrite(a3, true);
+                                var unitFrame = new byte[] { (byte)oldDevice.modbus_id, 0x06, 0, (byte)_product.flow_unit_value_address.Value };
+                                var unitValue = BitConverter.GetBytes(Convert.ToInt16(p.Name));
+                                Array.Reverse(unitValue);//由于在内存中，数据的存储方式是，低地址在前。上位机发出命令采用高字节在前，低字节在后的方式发送，所以要用到Array.Reverse()  
+                                unitFrame = unitFrame.Concat(unitValue).ToArray();
+                                serialPortItem.ModbusWrite(unitFrame, true);
                             }
                         }
                     }
                     if (_product.modbus_id_address != null)
                     {
-                        var a4 = new byte[] { (byte)res.modbus_id, 0x06, 0, (byte)_product.modbus_id_address.Value };
-                        var b4 = BitConverter.GetBytes(Convert.ToInt16(Convert.ToInt32(modbus_id)));
-                        Array.Reverse(b4);//由于在内存中，数据的存储方式是，低地址在前。上位机发出命令采用高字节在前，低字节在后的方式发送，所以要用到Array.Reverse()  
-                        a4 = a4.Concat(b4).ToArray();
-                        serialPortItem.ModbusWrite(a4, true);
+                        var idFrame = new byte[] { (byte)oldDevice.modbus_id, 0x06, 0, (byte)_product.modbus_id_address.Value };
+                        var idValue = BitConverter.GetBytes(Convert.ToInt16(Convert.ToInt32(modbus_id)));
+                        Array.Reverse(idValue);//由于在内存中，数据的存储方式是，低地址在前。上位机发出命令采用高字节在前，低字节在后的方式发送，所以要用到Array.Reverse()  
+                        idFrame = idFrame.Concat(idValue).ToArray();
+                        serialPortItem.ModbusWrite(idFrame, true);
                     }
                 }
                 catch (Exception)
@@ -251,7 +248,7 @@ namespace FlowVision.Controllers
                 }
 
                 // Keeps one baud rate per port, as in Add.
-                var res2 = DbHelper.Db.Updateable<FlowVision.Model.Device>().SetColumns(it => new FlowVision.Model.Device()
+                DbHelper.Db.Updateable<FlowVision.Model.Device>().SetColumns(it => new FlowVision.Model.Device()
                 {
                     rate = rate
                 }).Where(it => it.port == port).ExecuteCommand();
