@@ -1,8 +1,6 @@
 using NPOI.HSSF.UserModel;
 using NPOI.SS.UserModel;
-using SqlSugar;
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Diagnostics;
@@ -17,11 +15,7 @@ using BorderStyle = NPOI.SS.UserModel.BorderStyle;
 using HorizontalAlignment = NPOI.SS.UserModel.HorizontalAlignment;
 using System.Data;
 using FlowVision.Bll;
-using System.Data.SqlClient;
 using NPOI.SS.Util;
-using System.Management;
-using Microsoft.Win32;
-using NPOI.HPSF;
 
 namespace FlowVision.Controllers
 {
@@ -116,14 +110,14 @@ namespace FlowVision.Controllers
         /// <returns></returns>
         public DataTable[] GetDataTableS(DataTable dt, string field)
         {
-            List<string> GroupBy_Param = dt.AsEnumerable().Select(row => row.Field<string>("name")).Distinct().ToList();
-            DataTable[] result = new DataTable[GroupBy_Param.Count];
-            for (int i = 0; i < GroupBy_Param.Count; i++)
+            List<string> names = dt.AsEnumerable().Select(row => row.Field<string>("name")).Distinct().ToList();
+            DataTable[] result = new DataTable[names.Count];
+            for (int i = 0; i < names.Count; i++)
             {
-                string ID = GroupBy_Param[i];
+                string name = names[i];
                 DataTable childtable = dt.Clone();
 
-                dt.DefaultView.RowFilter = "name = '" + (ID ?? "").Replace("'", "''") + "'";
+                dt.DefaultView.RowFilter = "name = '" + (name ?? "").Replace("'", "''") + "'";
                 foreach (DataRowView drv in dt.DefaultView)
                 {
                     childtable.ImportRow(drv.Row);
@@ -160,15 +154,15 @@ namespace FlowVision.Controllers
             headTextFont.Boldweight = (short)FontBoldWeight.Bold;
 
             //设置标题样式
-            ICellStyle column = book.CreateCellStyle();
-            column.FillForegroundColor = NPOI.HSSF.Util.HSSFColor.LightBlue.Index;
-            column.BorderBottom = BorderStyle.Thin;
-            column.BorderLeft = BorderStyle.Thin;
-            column.BorderRight = BorderStyle.Thin;
-            column.BorderTop = BorderStyle.Thin;
-            column.FillPattern = FillPattern.SolidForeground;
-            column.Alignment = HorizontalAlignment.Center;
-            column.SetFont(headTextFont);
+            ICellStyle columnStyle = book.CreateCellStyle();
+            columnStyle.FillForegroundColor = NPOI.HSSF.Util.HSSFColor.LightBlue.Index;
+            columnStyle.BorderBottom = BorderStyle.Thin;
+            columnStyle.BorderLeft = BorderStyle.Thin;
+            columnStyle.BorderRight = BorderStyle.Thin;
+            columnStyle.BorderTop = BorderStyle.Thin;
+            columnStyle.FillPattern = FillPattern.SolidForeground;
+            columnStyle.Alignment = HorizontalAlignment.Center;
+            columnStyle.SetFont(headTextFont);
 
             //设置正常状态样式
             ICellStyle normalStyle = book.CreateCellStyle();
@@ -207,15 +201,15 @@ namespace FlowVision.Controllers
 
 
             //设置正常单元格样式
-            ICellStyle row = book.CreateCellStyle();
-            row.FillForegroundColor = NPOI.HSSF.Util.HSSFColor.White.Index;
-            row.BorderBottom = BorderStyle.Thin;
-            row.BorderLeft = BorderStyle.Thin;
-            row.BorderRight = BorderStyle.Thin;
-            row.BorderTop = BorderStyle.Thin;
-            row.FillPattern = FillPattern.SolidForeground;
-            row.Alignment = HorizontalAlignment.Center;
-            row.SetFont(dataFont);
+            ICellStyle rowStyle = book.CreateCellStyle();
+            rowStyle.FillForegroundColor = NPOI.HSSF.Util.HSSFColor.White.Index;
+            rowStyle.BorderBottom = BorderStyle.Thin;
+            rowStyle.BorderLeft = BorderStyle.Thin;
+            rowStyle.BorderRight = BorderStyle.Thin;
+            rowStyle.BorderTop = BorderStyle.Thin;
+            rowStyle.FillPattern = FillPattern.SolidForeground;
+            rowStyle.Alignment = HorizontalAlignment.Center;
+            rowStyle.SetFont(dataFont);
 
             int rowIndex = 0;
             int colIndex = 0;
@@ -226,22 +220,22 @@ namespace FlowVision.Controllers
             dataRow = sheet.CreateRow(rowIndex);
 
             newCell = dataRow.CreateCell(colIndex);
-            newCell.CellStyle = column;
+            newCell.CellStyle = columnStyle;
             newCell.SetCellValue(Language.Translate("Device Name") ?? "");
 
             newCell = dataRow.CreateCell(++colIndex);
-            newCell.CellStyle = column;
+            newCell.CellStyle = columnStyle;
             newCell.SetCellValue(Language.Translate("Time") ?? "");
 
             newCell = dataRow.CreateCell(++colIndex);
-            newCell.CellStyle = column;
+            newCell.CellStyle = columnStyle;
             newCell.SetCellValue(Language.Translate("Total Flow") ?? "");
 
             newCell = dataRow.CreateCell(++colIndex);
-            newCell.CellStyle = column;
+            newCell.CellStyle = columnStyle;
             newCell.SetCellValue(Language.Translate("Now Flow") ?? "");
             newCell = dataRow.CreateCell(++colIndex);
-            newCell.CellStyle = column;
+            newCell.CellStyle = columnStyle;
             newCell.SetCellValue(Language.Translate("Temperature") ?? "");
             //行
 
@@ -261,30 +255,30 @@ namespace FlowVision.Controllers
 
                 //第一列 设备名称
                 newCell = dataRow.CreateCell(colIndex++);
-                newCell.CellStyle = row;
+                newCell.CellStyle = rowStyle;
                 newCell.SetCellValue(string.Format("{0}", dt.Rows[i]["name"]));
 
 
                 newCell = dataRow.CreateCell(colIndex++);
-                newCell.CellStyle = row;
+                newCell.CellStyle = rowStyle;
                 newCell.SetCellValue(string.Format("{0}", dt.Rows[i]["time"]));
 
                 //第三列 总流量
                 newCell = dataRow.CreateCell(colIndex++);
-                newCell.CellStyle = row;
+                newCell.CellStyle = rowStyle;
 
                 newCell.SetCellValue(string.Format("{0}", dt.Rows[i]["total_flow_value"]));
 
 
                 //第四列 瞬时流量
                 newCell = dataRow.CreateCell(colIndex++);
-                newCell.CellStyle = row;
+                newCell.CellStyle = rowStyle;
                 newCell.SetCellValue(string.Format("{0}", dt.Rows[i]["flow_value"]));
 
 
                 //第五列 温度
                 newCell = dataRow.CreateCell(colIndex++);
-                newCell.CellStyle = row;
+                newCell.CellStyle = rowStyle;
 
                 newCell.SetCellValue(string.Format("{0}", dt.Rows[i]["temperature_value"]));
 
@@ -349,7 +343,7 @@ namespace FlowVision.Controllers
         /// <param name="sheetName"></param>
         public void CreateSheet(ref HSSFWorkbook book, string sheetName, FixedLenQueueHelper<ChartData> chartDataQueue, string unitText)
         {
-            string deviceName = "";
+            string rowTime = "";
             ISheet sheet = book.CreateSheet(sheetName);
 
             sheet.PrintSetup.PaperSize = (short)PaperSize.A4;
@@ -366,12 +360,12 @@ namespace FlowVision.Controllers
             backgroundStyle.FillForegroundColor = NPOI.HSSF.Util.HSSFColor.RoyalBlue.Index;
             backgroundStyle.FillPattern = FillPattern.SolidForeground;
             backgroundStyle.Alignment = HorizontalAlignment.Center;
-            IFont font2 = book.CreateFont();
-            font2.FontName = "微软雅黑";
-            font2.Color = NPOI.HSSF.Util.HSSFColor.White.Index;
-            font2.FontHeightInPoints = 12;
-            font2.Boldweight = (short)NPOI.SS.UserModel.FontBoldWeight.Bold;
-            backgroundStyle.SetFont(font2);
+            IFont backgroundFont = book.CreateFont();
+            backgroundFont.FontName = "微软雅黑";
+            backgroundFont.Color = NPOI.HSSF.Util.HSSFColor.White.Index;
+            backgroundFont.FontHeightInPoints = 12;
+            backgroundFont.Boldweight = (short)NPOI.SS.UserModel.FontBoldWeight.Bold;
+            backgroundStyle.SetFont(backgroundFont);
 
             //设置表头样式
             ICellStyle headStyle = book.CreateCellStyle();
@@ -467,15 +461,15 @@ namespace FlowVision.Controllers
             }
 
             List<ChartData> chartData = chartDataQueue.GetData().ToList();
-            deviceName = "";
+            rowTime = "";
             IRow dataRow = null;
 
             foreach (var item in chartData)
             {
-                if (item.time.ToString() != deviceName)
+                if (item.time.ToString() != rowTime)
                 {
 
-                    deviceName = item.time.ToString();
+                    rowTime = item.time.ToString();
 
 
                     dataRow = sheet.CreateRow(rowIndex);
