@@ -66,7 +66,7 @@ namespace FlowVision.Controllers
             }
             catch (Exception ex)
             {
-                return JsonHelper.Response(500, null, $"Unexpected error: {ex.Message}"); ;
+                return JsonHelper.Response(500, null, $"Unexpected error: {ex.Message}");
             }
         }
 
@@ -185,13 +185,13 @@ namespace FlowVision.Controllers
 
                 foreach (var device in collection)
                 {
-                    string deviceDescription = device.Properties["DeviceID"].Value.ToString();
-                    string Caption = device.Properties["Caption"].Value.ToString();
+                    string deviceId = device.Properties["DeviceID"].Value.ToString();
+                    string caption = device.Properties["Caption"].Value.ToString();
 
                     SerialPortDes serialPortDes = new SerialPortDes();
 
-                    string portName = GetPortName(deviceDescription);
-                    serialPortDes.Caption = Caption;
+                    string portName = GetPortName(deviceId);
+                    serialPortDes.Caption = caption;
                     serialPortDes.PortName = portName;
 
                     list.Add(serialPortDes);
