@@ -17,10 +17,10 @@ namespace FlowVision.Bll
             try
             {
                 string lang = WebBridge.lang;
-                JToken dt = WebBridge.langDict;
+                JToken dict = WebBridge.langDict;
                 // Falls back to the word itself when the dictionary is not an object, the key is
                 // absent or the current language has no entry.
-                if (dt is JObject obj && obj.TryGetValue(word, out JToken jToken))
+                if (dict is JObject obj && obj.TryGetValue(word, out JToken jToken))
                 {
                     if (jToken[lang] != null)
                     {

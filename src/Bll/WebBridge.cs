@@ -38,11 +38,11 @@ namespace FlowVision.Bll
             Environment.Exit(0);
         }
         /// <summary>
-        /// Despite the parameter name, the value becomes the window title.
+        /// The value becomes the window title.
         /// </summary>
-        public void SetUi(string lang)
+        public void SetUi(string title)
         {
-            MainForm.frm.Text = lang;
+            MainForm.frm.Text = title;
         }
         public void Minimize()
         {
