@@ -1,7 +1,6 @@
 using FlowVision.Bll;
 using FlowVision.Helper;
 using FlowVision.Model;
-using System.Collections.Concurrent;
 using System.Linq;
 
 namespace FlowVision.Controllers
@@ -10,8 +9,7 @@ namespace FlowVision.Controllers
     {
         public string Query()
         {
-           ConcurrentQueue<Model.Log> logs= Bll.Log.Data;
-            return JsonHelper.Response(200,logs.Reverse(),"success!");
+            return JsonHelper.Response(200,Bll.Log.Data.Reverse(),"success!");
         }
        
     }

@@ -30,9 +30,5 @@ namespace FlowVision.Controllers
 
 
         }
-
-        public Product()
-        {
-        }
     }
 }
